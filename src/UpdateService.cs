@@ -24,6 +24,11 @@ public class UpdateService
     }
 
     /// <summary>
+    /// The game executable in the game folder.
+    /// </summary>
+    public string GameExecutablePath => Path.Combine(_settings.GamePath, "StarmadeRemake.exe");
+
+    /// <summary>
     /// Gets the currently installed game version.
     /// </summary>
     public Version? GetInstalledVersion()
@@ -36,7 +41,7 @@ public class UpdateService
         }
 
         // Check for game executable to see if game is installed but we don't know the version
-        var gameExe = Path.Combine(_settings.GamePath, "StarmadeRemake.exe");
+        var gameExe = GameExecutablePath;
         if (File.Exists(gameExe))
         {
             // Game is installed but version is unknown - return 0.0.0 so update is notified
