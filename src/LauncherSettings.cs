@@ -14,6 +14,7 @@ public class LauncherSettings
     public string GamePath { get; set; } = string.Empty;
     public string GitHubRepo { get; set; } = string.Empty;
     public string UpdateServerUrl { get; set; } = string.Empty;
+    public string GitHubApiUrl { get; set; } = "https://api.github.com";
     public bool CloseOnLaunch { get; set; } = true;
     public bool CheckUpdatesOnStartup { get; set; } = true;
     public string? InstalledVersion { get; set; }

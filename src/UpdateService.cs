@@ -89,7 +89,7 @@ public class UpdateService
 
     private async Task<Version?> GetLatestVersionFromGitHubAsync()
     {
-        var url = $"https://api.github.com/repos/{_settings.GitHubRepo}/releases/latest";
+        var url = $"{_settings.GitHubApiUrl.TrimEnd('/')}/repos/{_settings.GitHubRepo}/releases/latest";
         var response = await _httpClient.GetStringAsync(url);
         var release = JsonConvert.DeserializeObject<GitHubRelease>(response);
 
@@ -219,7 +219,7 @@ public class UpdateService
 
     private async Task<(string?, string?)> GetGitHubDownloadUrlAsync()
     {
-        var url = $"https://api.github.com/repos/{_settings.GitHubRepo}/releases/latest";
+        var url = $"{_settings.GitHubApiUrl.TrimEnd('/')}/repos/{_settings.GitHubRepo}/releases/latest";
         var response = await _httpClient.GetStringAsync(url);
         var release = JsonConvert.DeserializeObject<GitHubRelease>(response);
 
