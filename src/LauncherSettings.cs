@@ -9,7 +9,8 @@ namespace StarmadeRemake.Launcher;
 public class LauncherSettings
 {
     private static string SettingsPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GarsaBex", "settings.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+        "GarsaBex", "settings.json");
 
     public string GamePath { get; set; } = string.Empty;
     public string GitHubRepo { get; set; } = string.Empty;
