@@ -112,6 +112,7 @@ public class UpdateService
             $"{baseUrl}/version.json"        // Static fallback
         };
 
+        Exception? lastError = null;
         foreach (var url in endpoints)
         {
             try
@@ -126,12 +127,17 @@ public class UpdateService
                     return version;
                 }
             }
-            catch
+            catch (Exception ex)
             {
                 // Try next endpoint
+                lastError = ex;
             }
         }
 
+        if (lastError != null)
+        {
+            StatusChanged?.Invoke(this, $"Could not check for updates: {lastError.Message}");
+        }
         return null;
     }
 
