@@ -304,7 +304,11 @@ public class UpdateService
                     }
                 }
 
-                var destinationPath = Path.Combine(_settings.GamePath, entryPath);
+                var destinationPath = Path.GetFullPath(Path.Combine(_settings.GamePath, entryPath));
+                if (!destinationPath.StartsWith(Path.GetFullPath(_settings.GamePath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                {
+                    throw new IOException($"The update entry {entry.FullName} lies outside the game folder");
+                }
                 var destDir = Path.GetDirectoryName(destinationPath);
                 if (!string.IsNullOrEmpty(destDir))
                 {

@@ -74,6 +74,15 @@ public sealed class UpdateServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task InstallFailsOnAnEntryOutsideTheGameFolderAndWritesNothingThere()
+    {
+        WriteZip(Path.Combine(_root, "releases", "1.11.0.zip"), "StarmadeRemake.exe", "../outside.txt");
+
+        Assert.False(await Service(Settings("server", _address)).DownloadAndInstallUpdateAsync());
+        Assert.False(File.Exists(Path.Combine(_root, "outside.txt")));
+    }
+
+    [Fact]
     public void SettingsHaveDefaultsAndAreSavedAndLoadedBack()
     {
         var settings = LauncherSettings.Load();
