@@ -41,8 +41,7 @@ public class UpdateService
         }
 
         // Check for game executable to see if game is installed but we don't know the version
-        var gameExe = GameExecutablePath;
-        if (File.Exists(gameExe))
+        if (File.Exists(GameExecutablePath))
         {
             // Game is installed but version is unknown - return 0.0.0 so update is notified
             return new Version(0, 0, 0);
@@ -118,9 +117,7 @@ public class UpdateService
             try
             {
                 var response = await _httpClient.GetStringAsync(url);
-                VersionInfo? versionInfo;
-
-                versionInfo = JsonConvert.DeserializeObject<VersionInfo>(response);
+                var versionInfo = JsonConvert.DeserializeObject<VersionInfo>(response);
 
                 if (versionInfo?.Version != null && Version.TryParse(versionInfo.Version, out var version))
                 {
